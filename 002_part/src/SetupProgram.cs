@@ -57,6 +57,8 @@ internal static class SetupProgram
             };
 
             remove.Click += RemoveClick;
+            // DialogResult closes only a modal form, and this one runs as the main form.
+            cancel.Click += (sender, e) => Close();
             Controls.AddRange(new System.Windows.Forms.Control[] { title, remove, cancel });
             AcceptButton = remove;
             CancelButton = cancel;
