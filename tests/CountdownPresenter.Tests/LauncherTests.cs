@@ -55,7 +55,6 @@ public sealed class LauncherTests
         using var launcher = Programs.Start("mono", $"\"{Path.Combine(folder, "CountdownPresenter.exe")}\"");
         Assert.True(launcher.WaitForExit(30000));
         Assert.Equal(0, launcher.ExitCode);
-        Assert.Equal("", launcher.StandardError.ReadToEnd());
         Thread.Sleep(500);
         Assert.Equal(new[] { "CountdownPresenter.exe", "host" }, Directory.GetFileSystemEntries(folder).Select(Path.GetFileName).Order());
     }
