@@ -425,6 +425,8 @@ internal sealed class CompanionViewModel : INotifyPropertyChanged, IDisposable
             AccessKey = "";
             _savedApiKey = key;
             SaveError = "";
+            OnChanged(nameof(HasSavedConnection));
+            OnChanged(nameof(SavedConnectionStatus));
             AppLog.Write("credential.saved", "");
             _timer.UpdateCredentials(id, key, useSavedCredential ? SavedSocketPath() : null);
         }
@@ -510,6 +512,7 @@ internal sealed class CompanionViewModel : INotifyPropertyChanged, IDisposable
             OnChanged(nameof(ConnectionPreviewText));
             OnChanged(nameof(CanEditPairingCode));
             OnChanged(nameof(HasSavedConnection));
+            OnChanged(nameof(SavedConnectionStatus));
         }
     }
 
@@ -536,6 +539,7 @@ internal sealed class CompanionViewModel : INotifyPropertyChanged, IDisposable
             _timer.UpdateCredentials(null, null, null);
             AppLog.Write("credential.forgotten", "");
             OnChanged(nameof(HasSavedConnection));
+            OnChanged(nameof(SavedConnectionStatus));
             OnChanged(nameof(ConnectionPreviewText));
         }
         catch (Exception exception) when (exception is CredentialStore.CredentialException or IOException or UnauthorizedAccessException)
