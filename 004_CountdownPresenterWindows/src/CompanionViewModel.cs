@@ -677,7 +677,7 @@ internal sealed class CompanionViewModel : INotifyPropertyChanged, IDisposable
             _candidateBand = report.CandidateBand;
             _geometryReport = report.Text;
             // This depends on the exact wording of the Inspector report text.
-            var foundNoWindow = report.Text.Contains("visible top-level windows: 0", StringComparison.Ordinal);
+            var foundNoWindow = report.Text.Contains("visible and not minimized: 0", StringComparison.Ordinal);
             GeometryStatus = report.TimedOut
                 ? "UI Automation scan timed out; no candidate is being shown."
                 : report.CandidateBand is { } band
