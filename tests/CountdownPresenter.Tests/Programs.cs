@@ -14,8 +14,8 @@ internal static class Programs
     private static readonly string Configuration =
         new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent!.Name;
 
-    public static string Built(string part, string file) =>
-        Path.Combine(Root, part, "bin", Configuration, "net48", file);
+    public static string Built(string part, string file, string framework = "net48") =>
+        Path.Combine(Root, part, "bin", Configuration, framework, file);
 
     public static Process Start(string file, string arguments, string? home = null, string? workingDirectory = null)
     {
