@@ -14,15 +14,8 @@ internal sealed class CandidateOverlayWindow : Window
     public CandidateOverlayWindow(CompanionViewModel viewModel)
     {
         _viewModel = viewModel;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        Topmost = true;
-        ShowInTaskbar = false;
-        ShowActivated = false;
-        ResizeMode = ResizeMode.NoResize;
         Content = new Border { BorderBrush = Brushes.Orange, BorderThickness = new Thickness(2) };
-        OverlayWindowStyle.Apply(this, clickThrough: true);
+        OverlayWindowStyle.Prepare(this);
         viewModel.PropertyChanged += (_, _) => Update();
         Update();
     }

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
+using System.Windows.Media;
 
 namespace CountdownPresenter.Windows;
 
@@ -14,6 +15,21 @@ internal static class OverlayWindowStyle
     private const long Transparent = 0x00000020;
     private const long ToolWindow = 0x00000080;
     private const long NoActivate = 0x08000000;
+
+    /// <summary>
+    /// Makes a new window a topmost, borderless, transparent, click-through overlay.
+    /// </summary>
+    public static void Prepare(Window window)
+    {
+        window.WindowStyle = WindowStyle.None;
+        window.AllowsTransparency = true;
+        window.Background = Brushes.Transparent;
+        window.Topmost = true;
+        window.ShowInTaskbar = false;
+        window.ShowActivated = false;
+        window.ResizeMode = ResizeMode.NoResize;
+        Apply(window, clickThrough: true);
+    }
 
     public static void Apply(Window window, bool clickThrough)
     {

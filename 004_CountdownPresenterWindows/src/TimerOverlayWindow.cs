@@ -37,12 +37,7 @@ internal sealed class TimerOverlayWindow : Window
     public TimerOverlayWindow(CompanionViewModel viewModel)
     {
         _viewModel = viewModel;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        Topmost = true;
-        ShowInTaskbar = false;
-        ShowActivated = false;
+        OverlayWindowStyle.Prepare(this);
         _frame = new Border
         {
             BorderThickness = new Thickness(2),
@@ -50,7 +45,6 @@ internal sealed class TimerOverlayWindow : Window
             Child = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { _timer, _message } },
         };
         Content = _frame;
-        OverlayWindowStyle.Apply(this, clickThrough: true);
         HwndSource.FromHwnd(new WindowInteropHelper(this).Handle).AddHook(WindowMessage);
         _frame.MouseLeftButtonDown += (_, args) =>
         {
