@@ -43,12 +43,17 @@ internal static class OverlayWindowStyle
     /// </summary>
     public static void Place(Window window, Rect physical, uint dpi)
     {
-        var scale = 96.0 / (dpi is >= 48 and <= 768 ? dpi : 96);
+        var scale = 1 / PixelsPerUnit(dpi);
         window.Left = physical.Left * scale;
         window.Top = physical.Top * scale;
         window.Width = Math.Max(1, physical.Width * scale);
         window.Height = Math.Max(1, physical.Height * scale);
     }
+
+    /// <summary>
+    /// Physical pixels per WPF unit; a DPI outside 48–768 counts as 96, as the view model does.
+    /// </summary>
+    public static double PixelsPerUnit(uint dpi) => (dpi is >= 48 and <= 768 ? dpi : 96) / 96.0;
 
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
     private static extern IntPtr GetWindowLongPtr(IntPtr hwnd, int index);

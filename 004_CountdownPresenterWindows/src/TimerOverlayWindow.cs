@@ -120,7 +120,7 @@ internal sealed class TimerOverlayWindow : Window
     private void Placed(bool persist)
     {
         if (_placing || !_viewModel.IsEditingOverlayPlacement || _viewModel.CurrentPresenterHost is not { } host) return;
-        var scale = (host.Dpi is >= 48 and <= 768 ? host.Dpi : 96) / 96.0;
+        var scale = OverlayWindowStyle.PixelsPerUnit(host.Dpi);
         _viewModel.UpdateManualOverlayBounds(host, new Rect(Left * scale, Top * scale, ActualWidth * scale, ActualHeight * scale), persist);
     }
 
