@@ -78,7 +78,7 @@ internal sealed class TimerOverlayWindow : Window
             dpi = host.Dpi;
             text = _viewModel.ManualOverlayDisplayText;
         }
-        else if (_viewModel.CurrentCandidateBand is { } band && _viewModel.ShouldDisplayTimer)
+        else if (_viewModel.CurrentCandidateBand is { } band)
         {
             bounds = new Rect(band.Left, band.Top, band.Width, band.Height);
             dpi = band.Dpi;
