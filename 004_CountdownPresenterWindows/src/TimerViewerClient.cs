@@ -187,7 +187,7 @@ internal sealed class TimerViewerClient
             {
                 return;
             }
-            catch (Exception exception) when (exception is WebSocketException or HttpRequestException or IOException or JsonException)
+            catch (Exception exception) when (exception is WebSocketException or HttpRequestException or IOException)
             {
                 refused = socket.HttpStatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden;
             }
