@@ -96,7 +96,7 @@ internal sealed record TimerSnapshot(
                 NumberStyles.None,
                 CultureInfo.InvariantCulture,
                 out result)
-            : element.TryGetUInt64(out result);
+            : element.ValueKind == JsonValueKind.Number && element.TryGetUInt64(out result);
     }
 
     private static bool Number(JsonElement value, string property, out double result)
@@ -105,6 +105,7 @@ internal sealed record TimerSnapshot(
         // NaN and infinities are refused, so optional fields fall back to their defaults and
         // required ones reject the message.
         return value.TryGetProperty(property, out var element) &&
+            element.ValueKind == JsonValueKind.Number &&
             element.TryGetDouble(out result) &&
             double.IsFinite(result);
     }

@@ -43,6 +43,8 @@ public sealed class CountDownClientTests
         Assert.Equal(65000, snapshot.ValueAtSampleMs);
         Assert.Equal(DigitTone.Amber, snapshot.DigitColour);
         Assert.Equal("Wrap up", snapshot.Message);
+        // An optional number set to null falls back to its default.
+        Assert.Null(Decode(Message().Replace("\"message\"", "\"amberAtMs\": null, \"message\"")).AmberAtMs);
     }
 
     [Fact]
@@ -53,6 +55,8 @@ public sealed class CountDownClientTests
         Assert.Null(Decode(Message(mode: "")));
         Assert.Null(Decode(Message(value: "1e400")));
         Assert.Null(Decode(Message(revision: "+42")));
+        Assert.Null(Decode(Message(revision: true)));
+        Assert.Null(Decode(Message(value: "null")));
     }
 
     private static TimerViewerClient Showing(params string[] messages)
