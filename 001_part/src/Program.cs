@@ -34,7 +34,7 @@ internal static class SetupProgram
             WorkingDirectory = baseDir,
             UseShellExecute = false,
             CreateNoWindow = true,
-            WindowStyle = ProcessWindowStyle.Hidden,
+            WindowStyle = ProcessWindowStyle.Normal,
         };
         // A host\fxr folder marks a runtime bundled beside the launcher, so DOTNET_ROOT points the
         // app's host at that folder.
