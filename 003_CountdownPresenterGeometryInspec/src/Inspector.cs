@@ -200,6 +200,9 @@ public static class Inspector
             catch (COMException)
             {
             }
+            catch (ArgumentException)
+            {
+            }
         }
         return geometricMatches.Count switch
         {
@@ -220,6 +223,10 @@ public static class Inspector
         catch (ElementNotAvailableException)
         {
             return "element-unavailable";
+        }
+        catch (ArgumentException)
+        {
+            return "invalid-bounds";
         }
         catch (COMException exception)
         {
@@ -250,6 +257,10 @@ public static class Inspector
         catch (ElementNotAvailableException)
         {
             return "element-unavailable";
+        }
+        catch (ArgumentException)
+        {
+            return "invalid-bounds";
         }
         catch (COMException exception)
         {
@@ -750,6 +761,11 @@ public static class Inspector
                 {
                     errors++;
                 }
+                catch (ArgumentException)
+                {
+                    // Invalid bounds while PowerPoint resizes.
+                    errors++;
+                }
             }
             return new WindowTreeSnapshot(
                 $"completed;descendants={count};read={read};errors={errors};active={activeFound};preview={previewFound}",
@@ -876,6 +892,9 @@ public static class Inspector
             catch (COMException)
             {
             }
+            catch (ArgumentException)
+            {
+            }
         }
         return $"queried={probes.Length},powerpoint-elements={powerPointHits},new-nodes={nodes.Count - before},host-foreground={presenterForeground.ToString().ToLowerInvariant()}";
     }
@@ -907,6 +926,10 @@ public static class Inspector
         catch (ElementNotAvailableException)
         {
             return "element-unavailable";
+        }
+        catch (ArgumentException)
+        {
+            return "invalid-bounds";
         }
         catch (COMException exception)
         {
