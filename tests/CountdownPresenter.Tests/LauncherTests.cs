@@ -9,7 +9,7 @@ public sealed class LauncherTests
     private static (string Folder, string Record) Install(bool withApp, bool bundledRuntime)
     {
         var folder = Programs.TempFolder();
-        File.Copy(Programs.Built("001_part", "CountdownPresenter.exe"), Path.Combine(folder, "CountdownPresenter.exe"));
+        File.Copy(Programs.Built("CountdownPresenter", "CountdownPresenter.exe"), Path.Combine(folder, "CountdownPresenter.exe"));
         var record = Path.Combine(folder, "record.txt");
         if (withApp)
         {

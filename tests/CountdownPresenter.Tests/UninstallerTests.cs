@@ -47,7 +47,7 @@ public sealed class UninstallerTests : IDisposable
 
     private Process StartUninstaller()
     {
-        var process = Programs.Start("mono", $"\"{Programs.Built("002_part", "CountdownPresenter.Uninstall.exe")}\"", _home);
+        var process = Programs.Start("mono", $"\"{Programs.Built("CountdownPresenter.Uninstall", "CountdownPresenter.Uninstall.exe")}\"", _home);
         _processes.Add(process);
         return process;
     }
