@@ -1,7 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Automation;
-
 namespace CountdownPresenter.GeometryInspector;
 
 /// <summary>

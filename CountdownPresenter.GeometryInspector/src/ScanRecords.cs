@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Windows.Automation;
-using System.Xml.Serialization;
 
 namespace CountdownPresenter.GeometryInspector;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Security.Cryptography;
-using Microsoft.Win32;
 
 internal static class SetupProgram
 {
