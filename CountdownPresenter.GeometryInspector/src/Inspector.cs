@@ -532,7 +532,7 @@ public static class Inspector
                 // PowerPoint/WPF may place its custom content in a child HWND, so a
                 // root-only scan sees only ordinary window chrome. Enumerate child
                 // HWNDs too and diagnose presence without fabricating geometry.
-                var childHandles = NativeMethods.EnumerateChildWindows(new IntPtr(window.Handle), 64);
+                var childHandles = NativeMethods.EnumerateChildWindows(new IntPtr(window.Handle), Program.MaximumChildWindowsPerHost);
                 childWindowCount = childHandles.Count;
                 foreach (var childHandle in childHandles)
                 {
@@ -546,7 +546,7 @@ public static class Inspector
                         {
                             // Here the 900 cap applies to the merged list. Each Walk caps only its
                             // own list, so the snapshot plus the raw walk can already exceed 900.
-                            if (nodes.Count >= 900) break;
+                            if (nodes.Count >= Program.MaximumNodesPerWindow) break;
                             if (nodes.Any(existing => SameElement(existing, node))) continue;
                             nodes.Add(node);
                         }
@@ -558,7 +558,7 @@ public static class Inspector
                             dynamicStatus = "found-in-child-root";
                         if (childPreviewStatus.StartsWith("found", StringComparison.Ordinal))
                             preciseDynamicStatus = "found-in-child-root";
-                        if (nodes.Count >= 900) break;
+                        if (nodes.Count >= Program.MaximumNodesPerWindow) break;
                     }
                     catch (Exception exception) when (
                         exception is ElementNotAvailableException or COMException)
@@ -707,7 +707,7 @@ public static class Inspector
         // late result is discarded.
         if (!task.Wait(TimeSpan.FromMilliseconds(800)))
         {
-            return new DesktopPaneLookup($"deadline-{800}ms", Array.Empty<UiaNode>());
+            return new DesktopPaneLookup("deadline-800ms", Array.Empty<UiaNode>());
         }
         try
         {
@@ -737,7 +737,7 @@ public static class Inspector
             // still remaining synchronous, no-input, and capped at 900 nodes.
             var descendants = root.FindAll(TreeScope.Descendants, Condition.TrueCondition);
             int count = descendants.Count;
-            for (int index = 0; index < count && read < 900; index++)
+            for (int index = 0; index < count && read < Program.MaximumNodesPerWindow; index++)
             {
                 try
                 {
@@ -945,7 +945,7 @@ public static class Inspector
     {
         // Depths 0 through 9 are visited, ten levels in total. The count check stops descent once
         // the shared list holds 900 nodes.
-        if (depth > 9 || nodes.Count >= 900) return;
+        if (depth > Program.MaximumDepth || nodes.Count >= Program.MaximumNodesPerWindow) return;
 
         AutomationElement? child;
         try
@@ -988,7 +988,7 @@ public static class Inspector
             // provider even though the node's own geometry was useful.
             return;
         }
-        while (child is not null && nodes.Count < 900)
+        while (child is not null && nodes.Count < Program.MaximumNodesPerWindow)
         {
             Walk(child, walker, depth + 1, nodes);
             // A failing sibling step ends this level but keeps nodes already collected.
