@@ -479,12 +479,12 @@ public static class Inspector
         var evidence = new List<string>();
         var score = 0;
         var rootStatus = "not-created";
-        string dynamicStatus = "not-run";
-        string preciseDynamicStatus = "not-run";
+        string activePaneStatus = "not-run";
+        string previewPaneStatus = "not-run";
         int rawNodeCount = 0;
         int controlNodeCount = 0;
         int childWindowCount = 0;
-        string desktopDynamicStatus = "not-run";
+        string desktopPaneStatus = "not-run";
         string pointProbeStatus = "not-run";
         string windowSnapshotStatus = "not-run";
 
@@ -504,8 +504,8 @@ public static class Inspector
                     windowSnapshotStatus = snapshot.Status;
                     nodes.AddRange(snapshot.Nodes);
                     rootStatus += ";window-snapshot=" + windowSnapshotStatus;
-                    if (snapshot.ActiveFound) dynamicStatus = "found-in-window-snapshot";
-                    if (snapshot.PreviewFound) preciseDynamicStatus = "found-in-window-snapshot";
+                    if (snapshot.ActiveFound) activePaneStatus = "found-in-window-snapshot";
+                    if (snapshot.PreviewFound) previewPaneStatus = "found-in-window-snapshot";
                 }
 
                 // Some Presenter View children remain ControlView-invisible while
@@ -555,9 +555,9 @@ public static class Inspector
                         var childPreviewStatus = AddKnownPane(child, nodes,
                             "PresenterViewPreviewPane", "next-slide preview pane");
                         if (childActiveStatus.StartsWith("found", StringComparison.Ordinal))
-                            dynamicStatus = "found-in-child-root";
+                            activePaneStatus = "found-in-child-root";
                         if (childPreviewStatus.StartsWith("found", StringComparison.Ordinal))
-                            preciseDynamicStatus = "found-in-child-root";
+                            previewPaneStatus = "found-in-child-root";
                         if (nodes.Count >= Program.MaximumNodesPerWindow) break;
                     }
                     catch (Exception exception) when (
@@ -570,10 +570,10 @@ public static class Inspector
                 // The timer's drawn axis has both neighboring slide panes. Query the
                 // full provider tree by exact AutomationId instead of relying on
                 // localized names or a limited tree walk.
-                if (!dynamicStatus.StartsWith("found", StringComparison.Ordinal))
-                    dynamicStatus = AddKnownPane(root, nodes, "PresenterViewSlidePane", "active-slide pane");
-                if (!preciseDynamicStatus.StartsWith("found", StringComparison.Ordinal))
-                    preciseDynamicStatus = AddKnownPane(root, nodes, "PresenterViewPreviewPane", "next-slide preview pane");
+                if (!activePaneStatus.StartsWith("found", StringComparison.Ordinal))
+                    activePaneStatus = AddKnownPane(root, nodes, "PresenterViewSlidePane", "active-slide pane");
+                if (!previewPaneStatus.StartsWith("found", StringComparison.Ordinal))
+                    previewPaneStatus = AddKnownPane(root, nodes, "PresenterViewPreviewPane", "next-slide preview pane");
 
                 // The desktop-root query is useful when PowerPoint exposes the
                 // panes as top-level providers owned by the host. It can enumerate
@@ -582,12 +582,12 @@ public static class Inspector
                 if (window.TitleHint)
                 {
                     var desktop = QueryDesktopPanes(window);
-                    desktopDynamicStatus = desktop.Status;
+                    desktopPaneStatus = desktop.Status;
                     nodes.AddRange(desktop.Nodes);
                     if (desktop.Status.Contains("active=found", StringComparison.Ordinal))
-                        dynamicStatus += "+desktop";
+                        activePaneStatus += "+desktop";
                     if (desktop.Status.Contains("preview=found", StringComparison.Ordinal))
-                        preciseDynamicStatus += "+desktop";
+                        previewPaneStatus += "+desktop";
                 }
 
                 // Probe fixed relative display points directly. FromHandle/Raw
@@ -652,8 +652,8 @@ public static class Inspector
             evidence.Add("Presenter View pane or slide-surface layout recognized by geometry");
         }
 
-        return new Candidate(window, nodes, score, evidence, rootStatus, dynamicStatus, preciseDynamicStatus,
-            rawNodeCount, controlNodeCount, childWindowCount, desktopDynamicStatus, pointProbeStatus);
+        return new Candidate(window, nodes, score, evidence, rootStatus, activePaneStatus, previewPaneStatus,
+            rawNodeCount, controlNodeCount, childWindowCount, desktopPaneStatus, pointProbeStatus);
     }
 
     /// <summary>
@@ -1220,11 +1220,11 @@ public static class Inspector
         }
         // Passes whether the host is currently foreground. The decision is read from the
         // foreground window at this moment, not from the scan start.
-        var publishPhysicalCapture = NativeMethods.GetForegroundWindow().ToInt64() == candidate.Window.Handle;
+        var hostIsForeground = NativeMethods.GetForegroundWindow().ToInt64() == candidate.Window.Handle;
         var measurement = ScreenGeometryFallback.TryMeasure(
             candidate.Window.Handle,
             candidate.Window.Bounds,
-            publishPhysicalCapture,
+            hostIsForeground,
             out var capture);
         candidate.VisualGeometryLookup = capture;
         if (measurement is null) return null;

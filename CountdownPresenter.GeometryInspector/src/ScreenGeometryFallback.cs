@@ -21,7 +21,7 @@ internal static class ScreenGeometryFallback
     public static VisualSlideMeasurement? TryMeasure(
         long hostHandle,
         Rect hostBounds,
-        bool publishPhysicalCapture,
+        bool fromScreen,
         out string capture)
     {
         if (!hostBounds.IsUsable() || hostBounds.Width < 200 || hostBounds.Height < 150)
@@ -33,8 +33,8 @@ internal static class ScreenGeometryFallback
         int height = (int)Math.Round(hostBounds.Height);
         // Only the foreground host is copied from the screen, where nothing covers it; otherwise
         // the window draws itself into memory.
-        var mode = publishPhysicalCapture ? "screen-copy" : "print-window";
-        var pixels = CapturePixels(new IntPtr(hostHandle), hostBounds, width, height, publishPhysicalCapture);
+        var mode = fromScreen ? "screen-copy" : "print-window";
+        var pixels = CapturePixels(new IntPtr(hostHandle), hostBounds, width, height, fromScreen);
         if (pixels is null)
         {
             capture = mode + ";capture-failed";
