@@ -293,7 +293,7 @@ public static class Inspector
 
         var foreground = NativeMethods.GetForegroundWindow();
         var foregroundHandle = foreground.ToInt64();
-        var foregroundProcessId = NativeMethods.GetWindowProcessId(new IntPtr(foregroundHandle));
+        var foregroundProcessId = NativeMethods.GetWindowProcessId(foreground);
         var candidates = new List<Candidate>();
         var geometryByHandle = new Dictionary<long, TimerBand?>();
         var treeTimedOut = false;
@@ -961,7 +961,7 @@ public static class Inspector
             {
                 // Transient children can report invalid bounds while PowerPoint
                 // resizes. That is diagnostic evidence only; never publish such geometry.
-                bounds = System.Windows.Rect.Empty;
+                bounds = WpfRect.Empty;
                 invalidBounds = true;
             }
             var name = information.Name ?? string.Empty;
@@ -1203,7 +1203,7 @@ public static class Inspector
         var bottomReserve = host.Bottom - host.Height * 0.14;
         double height = bottomReserve - top;
         if (height <= 10) return null;
-        return new TimerBand(new System.Windows.Rect(surface.Bounds.Left, top, surface.Bounds.Width, height),
+        return new TimerBand(new WpfRect(surface.Bounds.Left, top, surface.Bounds.Width, height),
             "uia-slide-surface-preview-only",
             "Mac-equivalent Presenter View heuristic: largest left-column slide surface sets horizontal bounds; " +
             "a 12% slide-height control gap and 14% host-bottom reserve set vertical bounds");
@@ -1353,7 +1353,7 @@ public static class Inspector
     private static WpfRect ToBounds(WpfRect rect)
     {
         // An empty UIA rectangle represents an absent/unavailable BoundingRectangle.
-        return rect.IsEmpty ? System.Windows.Rect.Empty : rect;
+        return rect.IsEmpty ? WpfRect.Empty : rect;
     }
 
     private static string Format(WpfRect rect)

@@ -62,7 +62,7 @@ internal static class Program
         string? lastSignature = null;
         // Converts the duration to Stopwatch ticks, e.g. 120000 ms at a frequency of 10,000,000
         // gives a deadline 1,200,000,000 ticks ahead.
-        long stopAt = Stopwatch.GetTimestamp() + (long)((double)durationMilliseconds / 1000.0 * Stopwatch.Frequency);
+        long stopAt = Stopwatch.GetTimestamp() + (long)(durationMilliseconds / 1000.0 * Stopwatch.Frequency);
         do
         {
             try
@@ -72,7 +72,7 @@ internal static class Program
                 // A dedicated long-running thread lets Wait give up after 10 seconds even when the
                 // capture blocks inside a desktop call.
                 Task<InspectionReport> captureTask = Task.Factory.StartNew(
-                    () => Inspector.Capture(stage => WriteStage(stagePath, stage), 0L, false),
+                    () => Inspector.Capture(stage => WriteStage(stagePath, stage)),
                     CancellationToken.None,
                     TaskCreationOptions.LongRunning,
                     TaskScheduler.Default);
@@ -83,7 +83,7 @@ internal static class Program
                 {
                     var stalled = new InspectionReport(
                         "Desktop enumeration exceeded its 10-second overall limit; no geometry was inferred.",
-                        "capture-timeout", true, null, false, "unknown", "", 0L);
+                        "capture-timeout", true);
                     Console.WriteLine(stalled.Text);
                     WriteReport(reportPath, Environment.NewLine + $"--- {DateTimeOffset.Now:O} ---" + Environment.NewLine + stalled.Text, append: true);
                     break;
