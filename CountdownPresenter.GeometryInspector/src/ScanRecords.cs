@@ -8,7 +8,7 @@ internal sealed record UiaNode(
     string AutomationId,
     Rect Bounds,
     bool IsOffscreen,
-    string Role,
+    string? Role,
     bool InvalidBounds,
     string Name)
 {
