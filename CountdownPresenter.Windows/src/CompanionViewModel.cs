@@ -370,7 +370,7 @@ internal sealed class CompanionViewModel : INotifyPropertyChanged, IDisposable
     {
         // A DPI outside 48–768 is treated as 96. The host size is divided by scale to get DIPs,
         // less 20 on each axis.
-        var scale = (host.Dpi is >= 48 and <= 768 ? (int)host.Dpi : 96) / 96.0;
+        var scale = OverlayWindowStyle.PixelsPerUnit(host.Dpi);
         var layoutWidth = Math.Max(1, host.Width * _settings.OverlayWidth / scale - 20);
         var layoutHeight = Math.Max(1, host.Height * _settings.OverlayHeight / scale - 20);
         // A hidden timer is measured as "00:00", so the box still yields a usable size.

@@ -51,7 +51,7 @@ internal static class OverlayWindowStyle
     }
 
     /// <summary>
-    /// Physical pixels per WPF unit; a DPI outside 48–768 counts as 96, as the view model does.
+    /// Physical pixels per WPF unit; a DPI outside 48–768 counts as 96.
     /// </summary>
     public static double PixelsPerUnit(uint dpi) => (dpi is >= 48 and <= 768 ? dpi : 96) / 96.0;
 
